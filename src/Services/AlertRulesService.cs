@@ -127,7 +127,7 @@ public sealed class AlertRulesService
         string encoded = Text(input, "data");
         // Reject before Convert.FromBase64String allocates any binary data.
         if (encoded.Length > 4 * 1024 * 1024) throw new LocalHttpInputException(413, "Файл должен быть не больше 3 МиБ.");
-        var media = LocalHttpSecurity.DecodeMedia(encoded, type == "gif" ? "gif" : "wav");
+        (byte[] Bytes, string Extension) media = LocalHttpSecurity.DecodeMedia(encoded, type == "gif" ? "gif" : "wav");
         if (media.Bytes.Length > FileLimit) throw new LocalHttpInputException(413, "Файл должен быть не больше 3 МиБ.");
         if (type == "gif") ValidateGif(media.Bytes); else if (media.Bytes.Length < 44) throw new ArgumentException("Не удалось прочитать звуковой файл.");
         lock (_gate)

@@ -13,6 +13,7 @@ internal sealed class AncsConnectionException : IOException
 {
     public BluetoothIssue Issue { get; }
     public string Step { get; }
+    public AncsConnectionException(BluetoothIssue issue, string step = "") : base(BluetoothDiagnostics.Explain(issue)) { Issue = issue; Step = step; }
 }
 
 internal static class BluetoothDiagnostics

@@ -17,7 +17,7 @@ namespace DaltaVo.Services
         readonly object _historyLock = new object();
         readonly object _processLock = new object();
         readonly CurrencyAccumulator _native = new CurrencyAccumulator();
-        readonly WidgetLedger _widgets = new WidgetLedger();
+        readonly WidgetLedger _widgets;
         CurrencyOptions _accounting;
         /// <summary>
         /// The options object is replaced as a whole, so readers outside the lock always see a
@@ -121,6 +121,19 @@ namespace DaltaVo.Services
             }
         }
         public List<ChatItem> ChatHistory { get; private set; }
+        public DonationService(string basePath, AppSettings settings)
+        {
+            _basePath = basePath; _settings = settings;
+            _accounting = new CurrencyOptions(settings.AccountingMode, settings.RubToKztRate);
+            ChatHistory = new List<ChatItem>(); LoadChatHistory();
+            // The ledger starts from the history and the goal's stored amount only on its first run;
+            // after that its own file holds every total.
+            string goalPath = Path.Combine(basePath, "goal.json");
+            decimal? goalCurrent = File.Exists(goalPath) ? JsonConvert.DeserializeObject<GoalData>(AtomicFile.ReadAllText(goalPath))?.Current : null;
+            _widgets = new WidgetLedger(basePath, ChatHistory, goalCurrent, _accounting, settings);
+            ChatHistory = _widgets.History;
+            foreach (var row in ChatHistory) _native.Add(row);
+        }
         public event Action<ChatItem> OnNewDonation;
         public event Action<ChatItem> HistoryAdded;
         public event Action StreamReset;

@@ -12,6 +12,19 @@ namespace DaltaVo.Services
         private static string MsgExpired => Obf.D1(new byte[] { 138, 164, 65, 122, 198, 235, 251, 239, 239, 44, 18, 160, 189, 147, 139, 176, 177, 19, 148, 189, 155, 136, 164, 64, 73, 198, 239, 250, 209, 31, 65, 114, 198, 226, 249, 193, 238, 19, 18, 167, 189, 144, 136, 172, 65, 114, 199, 208, 10 }); 
         private static string MsgOk => Obf.D1(new byte[] { 138, 159, 65, 114, 198, 236, 250, 216, 239, 33, 18, 172, 189, 159, 139, 180 }); 
 
+        /// <summary>
+        /// The id a key is issued for: 16 hex digits from the Windows installation's MachineGuid,
+        /// or from the machine name where the registry cannot be read. Never throws.
+        /// </summary>
+        public static string GetHwid()
+        {
+            string source;
+            try { source = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography", "MachineGuid", null) as string; }
+            catch { source = null; }
+            if (string.IsNullOrWhiteSpace(source)) source = Environment.MachineName;
+            return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(source)))[..16];
+        }
+
         public static (bool valid, string msg) CheckLicenseKey(string hwid, string key)
         {
             if (!HasValidShape(key)) return (false, MsgBadFormat);

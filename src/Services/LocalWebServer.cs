@@ -264,7 +264,7 @@ namespace DaltaVo.Services
             {
                 var media = _alertRules.ReadMedia(path);
                 if (media is null) { SendJson(res, new { error = "not_found" }, 404); return; }
-                res.ContentType = media.Value.Content;
+                res.ContentType = media.Value.ContentType;
                 res.Headers["X-Content-Type-Options"] = "nosniff";
                 res.Headers["Cache-Control"] = "private, max-age=86400, immutable";
                 res.ContentLength64 = media.Value.Bytes.Length;

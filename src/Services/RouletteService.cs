@@ -198,7 +198,7 @@ namespace DaltaVo.Services
         }
         private object Snapshot(DateTime now) => new {
             revision = _state.Revision, now,
-            config = new { _state.Config.Enabled, _state.Config.Auto, _state.Config.MinimumAmount, _state.Config.MatchMode, _state.Config.DurationSeconds, _state.Config.HoldSeconds, items = _state.Config.Items.Select(PublicOption).ToArray() },
+            config = new { enabled = _state.Config.Enabled, auto = _state.Config.Auto, minimum_amount = _state.Config.MinimumAmount, match_mode = _state.Config.MatchMode, duration_seconds = _state.Config.DurationSeconds, hold_seconds = _state.Config.HoldSeconds, items = _state.Config.Items.Select(PublicOption).ToArray() },
             current = _state.Current == null ? null : PublicDraw(_state.Current), queued = _state.Pending.Count,
             last_result = _state.LastResult == null ? null : PublicDraw(_state.LastResult)
         };
