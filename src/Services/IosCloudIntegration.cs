@@ -12,7 +12,9 @@ using Newtonsoft.Json.Linq;
 
 namespace DaltaVo.Services;
 
-public sealed record IosEndpointCheck(bool Success, string Code);
+public enum IosEndpointStatus { Invalid, ServerRisk, Reachable, V3Available }
+
+public sealed record IosEndpointCheck(IosEndpointStatus Status, string Code);
 
 public sealed class IosPairingLink
 {
@@ -222,12 +224,12 @@ public sealed class IosShortcutService
             }
             payload = new
             {
-                token = Guid.NewGuid().ToString("D"),
+                event_id = Guid.NewGuid().ToString("D"),
                 bank_id = profile.Id,
                 title = string.IsNullOrEmpty(title) ? profile.Name : title,
                 app = "",
                 body,
-                posted_at = _utcNow().ToUniversalTime().ToString(
+                triggered_at = _utcNow().ToUniversalTime().ToString(
                     "O", CultureInfo.InvariantCulture),
                 test = _ios.ShortcutTestMode
             };

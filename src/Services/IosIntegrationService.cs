@@ -214,8 +214,9 @@ public sealed partial class IosIntegrationService : IDisposable
         timeout.CancelAfter(TimeSpan.FromSeconds(10));
         try
         {
-            // Setup requests are answered by Setup and get no notification reply.
+            // Setup and Shortcut prepare requests are answered there and get no notification reply.
             if (await Setup.TryHandleAsync(context, timeout.Token)) return;
+            if (await Setup.Shortcut.TryHandleAsync(context, timeout.Token)) return;
             var reply = await ReceiveAsync(context.Request, timeout.Token);
             object payload = new { outcome = reply.Outcome, reason = reply.Error };
             if (reply.FieldErrors is not null)

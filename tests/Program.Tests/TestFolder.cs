@@ -21,12 +21,14 @@ sealed class TestFolder : IDisposable
     }
 
     /// <summary>Waits until the queue worker has committed the next donation.</summary>
-    public async Task<ChatItem> NextDonation(Action enqueue)
+    public Task<ChatItem> NextDonation(Action enqueue) => NextDonation(() => { enqueue(); return Task.CompletedTask; });
+
+    public async Task<ChatItem> NextDonation(Func<Task> enqueue)
     {
         var done = new TaskCompletionSource<ChatItem>(TaskCreationOptions.RunContinuationsAsynchronously);
         void Handler(ChatItem item) => done.TrySetResult(item);
         Queue.OnDonationProcessed += Handler;
-        try { enqueue(); return await done.Task.WaitAsync(TimeSpan.FromSeconds(10)); }
+        try { await enqueue(); return await done.Task.WaitAsync(TimeSpan.FromSeconds(10)); }
         finally { Queue.OnDonationProcessed -= Handler; }
     }
 
