@@ -269,6 +269,7 @@ namespace DaltaVo.Services
                 res.Headers["Cache-Control"] = "private, max-age=86400, immutable";
                 res.ContentLength64 = media.Value.Bytes.Length;
                 res.OutputStream.Write(media.Value.Bytes);
+                res.Close();
                 return;
             }
             // Studio extras take precedence over every GET route below.
