@@ -147,6 +147,18 @@ public class LocalWebServerTests
     }
 
     [Fact]
+    public async Task ShippedPagesAreServedAndTheStudioOpensAtRoot()
+    {
+        using var studio = new Studio();
+        foreach (var page in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "kaspi_alerts")))
+            File.Copy(page, Path.Combine(studio.Folder.Path, Path.GetFileName(page)));
+        Assert.Contains("<title>Студия</title>", await Http.GetStringAsync("/"));
+        foreach (var page in new[] { "donation", "top5", "goal", "bar", "ticker", "info", "roulette", "timer", "text", "faceit", "pubg" })
+            Assert.Equal("text/html", (await Http.GetAsync("/" + page + ".html")).Content.Headers.ContentType?.MediaType);
+        Assert.Equal("Топ донатеров", (string?)(await Get("/widget_design.json")).Body["top5"]!["title"]);
+    }
+
+    [Fact]
     public async Task ForeignHostOrOriginAndNonJsonPostAreRefused()
     {
         using var studio = new Studio();
