@@ -110,6 +110,20 @@ public class CloudTests
     }
 
     [Fact]
+    public async Task InCloudModeTheAccountsDonationsAreAlertedHereOnce()
+    {
+        using var linked = new Linked();
+        linked.Folder.Settings.ConnectionMode = "cloud";
+        linked.Account.Donations.Add(new JObject { ["id"] = 7, ["installation_id"] = "phone", ["name"] = "Ерлан", ["comment"] = "С сайта", ["amount_minor"] = 250000, ["currency"] = "KZT", ["bank_id"] = "kaspi" });
+
+        var item = await linked.Folder.NextDonation(linked.Cloud.Start);
+        Assert.Equal(("Ерлан", 2500m, "daltavo_cloud"), (item.Name, item.Amount, item.Source));
+        linked.Cloud.RequestSync();
+        await Task.Delay(300);
+        Assert.Single(linked.Folder.Donations.GetHistorySnapshot());
+    }
+
+    [Fact]
     public async Task IphonePairingLinkExpires()
     {
         using var linked = new Linked();
