@@ -12,7 +12,6 @@ internal sealed class StandInIphone : IAncsConnector
 {
     private readonly ConcurrentDictionary<uint, string[]> _notifications = new();
     private Action<AncsNotice>? _notify;
-    private CancellationTokenSource _link = new();
     private uint _nextUid;
     private readonly TaskCompletionSource _connected = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
@@ -26,9 +25,8 @@ internal sealed class StandInIphone : IAncsConnector
         token.ThrowIfCancellationRequested();
         if (Refuse is not null) throw Refuse;
         _notify = notification;
-        _link = new CancellationTokenSource();
         _connected.TrySetResult();
-        return Task.FromResult<IAncsLink>(new Link(this, _link.Token));
+        return Task.FromResult<IAncsLink>(new Link(this));
     }
 
     /// <summary>Shows a notification on the phone and announces it; returns its ANCS uid.</summary>
@@ -40,21 +38,15 @@ internal sealed class StandInIphone : IAncsConnector
         return uid;
     }
 
-    /// <summary>Drops the Bluetooth link, as walking out of range does.</summary>
-    public void Disconnect() => _link.Cancel();
-
-    private sealed class Link(StandInIphone phone, CancellationToken disconnected) : IAncsLink
+    /// <summary>The stand-in phone stays in range, so its link never drops.</summary>
+    private sealed class Link(StandInIphone phone) : IAncsLink
     {
-        public CancellationToken Disconnected => disconnected;
+        public CancellationToken Disconnected => CancellationToken.None;
 
-        public void CheckConnection()
-        {
-            if (disconnected.IsCancellationRequested) throw new IOException("Bluetooth disconnected.");
-        }
+        public void CheckConnection() { }
 
         public Task<IReadOnlyDictionary<byte, string>> ReadAsync(uint uid, byte[] attributes, CancellationToken token)
         {
-            CheckConnection();
             if (!phone._notifications.TryGetValue(uid, out var values)) throw new AncsNotificationGoneException();
             IReadOnlyDictionary<byte, string> result = attributes.ToDictionary(id => id, id => values[id]);
             return Task.FromResult(result);

@@ -10,18 +10,16 @@ namespace DaltaVo.Services;
 public sealed class CountdownService
 {
     private readonly string _path;
-    private readonly Func<DateTimeOffset> _clock;
     private readonly object _gate = new();
     private State _state;
 
-    public CountdownService(string basePath, Func<DateTimeOffset>? clock = null)
+    public CountdownService(string basePath)
     {
         _path = Path.Combine(basePath, "private", "widgets", "timer.json");
-        _clock = clock ?? (() => DateTimeOffset.UtcNow);
         _state = File.Exists(_path) ? JsonConvert.DeserializeObject<State>(AtomicFile.ReadAllText(_path)) ?? new State() : new State();
     }
 
-    public object Snapshot() { lock (_gate) return View(_clock().ToUnixTimeMilliseconds()); }
+    public object Snapshot() { lock (_gate) return View(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()); }
 
     /// <summary>
     /// set {seconds}, start, pause, add {seconds}, reset. A command that does not fit the timer's
@@ -33,7 +31,7 @@ public sealed class CountdownService
         WidgetInput.Keys(input, action is "set" or "add" ? ["action", "seconds"] : ["action"]);
         lock (_gate)
         {
-            var now = _clock().ToUnixTimeMilliseconds();
+            var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             var remaining = Remaining(now);
             var next = new State { DurationMs = _state.DurationMs, RemainingMs = remaining };
             switch (action)
