@@ -22,7 +22,7 @@ public sealed class ExtraTopService
 
     private JObject Read() => File.Exists(_path) ? JObject.Parse(AtomicFile.ReadAllText(_path)) : new JObject { ["revision"] = 0, ["tops"] = new JArray() };
 
-    public JObject Snapshot(string currency)
+    public JObject Snapshot(string? currency)
     {
         JObject state; lock (_gate) state = Read();
         foreach (var top in ((JArray)state["tops"]!).OfType<JObject>())
@@ -52,7 +52,7 @@ public sealed class ExtraTopService
         {
             var state = Read();
             var tops = (JArray)state["tops"]!;
-            if (action == "create" && tops.Any(t => (string?)t["request"] == (string?)input["request"])) return Snapshot(null!);
+            if (action == "create" && tops.Any(t => (string?)t["request"] == (string?)input["request"])) return Snapshot(null);
             if (revision != (long)state["revision"]!) throw new InvalidOperationException("Топы изменены в другом окне. Загрузите сохранённый вариант.");
             if (action == "create")
             {
@@ -70,6 +70,6 @@ public sealed class ExtraTopService
             state["revision"] = revision + 1;
             AtomicFile.WriteAllText(_path, state.ToString(Formatting.None));
         }
-        return Snapshot(null!);
+        return Snapshot(null);
     }
 }
