@@ -69,7 +69,7 @@ namespace DaltaVo
             _bluetooth.Changed += RefreshLater;
             _monitor.OnPhoneLinkStatusChanged += _ => RefreshLater();
             _queue.OnQueueCountChanged += _ => RefreshLater();
-            _donations.HistoryAdded += item => _history?.AddDonation(item);
+            _donations.OnNewDonation += item => _history?.AddDonation(item);
             _donations.DonationRemoved += item => _history?.RemoveDonation(item.Id);
             var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
             timer.Tick += (_, _) => Refresh();
@@ -105,6 +105,7 @@ namespace DaltaVo
         private void StartReading()
         {
             StopReading();
+            _server.Receiving = _cloud.Receiving = true;
             _monitor.PollIntervalMs = ConnectionOptions.NormalizeProfile(_settings.MonitoringProfile) switch { "responsive" => 750, "economy" => 3000, _ => 1500 };
             _feedback = "";
             switch (ConnectionOptions.NormalizeMode(_settings.ConnectionMode))
@@ -131,6 +132,7 @@ namespace DaltaVo
             _monitor.Stop();
             _ = _bluetooth.StopAsync();
             _ios.Stop();
+            _server.Receiving = _cloud.Receiving = false;
             _reading = false;
         }
 
@@ -218,7 +220,8 @@ namespace DaltaVo
         {
             _history?.Close();
             _monitor.Dispose();
-            try { _bluetooth.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(3)); } catch (Exception ex) { AppLog.Error("bluetooth-stop", ex); }
+            // Run off the UI thread, so DisposeAsync's awaits do not wait for the thread blocked here.
+            try { Task.Run(() => _bluetooth.DisposeAsync().AsTask()).Wait(TimeSpan.FromSeconds(3)); } catch (Exception ex) { AppLog.Error("bluetooth-stop", ex); }
             _ios.Dispose();
             _cloud.Dispose();
             _server.Stop();

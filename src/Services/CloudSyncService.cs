@@ -37,7 +37,9 @@ public sealed class CloudSyncService : IDisposable
     public event Action? Changed;
     public CloudSyncStatus Status { get { lock (_gate) return _status; } }
     public bool RelayOnly { get; }
-    public bool ForwardLocalDonations { get { lock (_gate) return _state.Forward; } }
+    public bool ForwardLocalDonations { get { lock (_gate) return RelayOnly || _state.Forward; } }
+    /// <summary>False while the main window has stopped the intake: the account's donations wait in the cloud.</summary>
+    public bool Receiving { get; set; } = true;
     public int RelayPending => _queue.RelayPending;
     public string? RelayError => _queue.RelayError;
     public JObject? LatestGamingState { get; private set; }
@@ -90,7 +92,7 @@ public sealed class CloudSyncService : IDisposable
                 if (_credential is not null)
                 {
                     await SyncAsync(stop);
-                    if (_settings.ConnectionMode == "cloud") { await PullDonationsAsync(stop); await RefreshGamingAsync(stop); }
+                    if (_settings.ConnectionMode == "cloud") { if (Receiving) await PullDonationsAsync(stop); await RefreshGamingAsync(stop); }
                 }
             }
             catch (OperationCanceledException) when (stop.IsCancellationRequested) { break; }

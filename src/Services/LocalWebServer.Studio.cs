@@ -45,6 +45,7 @@ namespace DaltaVo.Services
         /// </summary>
         private void HandleStudioPost(string path, HttpListenerRequest req, HttpListenerResponse res)
         {
+            if (path == "/api/notification" && !Receiving) { SendJson(res, new { accepted = false, outcome = "rejected", reason = "receiving_paused" }, 423); return; }
             var data = JObject.Parse(LocalHttpSecurity.ReadBody(req));
             Studio(res, () =>
             {
@@ -102,6 +103,9 @@ namespace DaltaVo.Services
         /// app's package (and name or heading when sent), and the companion's notification id
         /// keeps a repeat from counting twice.
         /// </summary>
+        /// <summary>False while the main window has stopped the intake; the Android route then answers 423.</summary>
+        public bool Receiving { get; set; } = true;
+
         private object ReceiveAndroid(JObject data)
         {
             string package = InputText(data, "package"), title = InputText(data, "title"), text = InputText(data, "text");

@@ -116,7 +116,13 @@ public class CloudTests
         linked.Folder.Settings.ConnectionMode = "cloud";
         linked.Account.Donations.Add(new JObject { ["id"] = 7, ["installation_id"] = "phone", ["name"] = "Ерлан", ["comment"] = "С сайта", ["amount_minor"] = 250000, ["currency"] = "KZT", ["bank_id"] = "kaspi" });
 
-        var item = await linked.Folder.NextDonation(linked.Cloud.Start);
+        // While the intake is stopped the donation waits in the account.
+        linked.Cloud.Receiving = false;
+        linked.Cloud.Start();
+        await Task.Delay(500);
+        Assert.Empty(linked.Folder.Donations.GetHistorySnapshot());
+
+        var item = await linked.Folder.NextDonation(() => { linked.Cloud.Receiving = true; linked.Cloud.RequestSync(); });
         Assert.Equal(("Ерлан", 2500m, "daltavo_cloud"), (item.Name, item.Amount, item.Source));
         linked.Cloud.RequestSync();
         await Task.Delay(300);

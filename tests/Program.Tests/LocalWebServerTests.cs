@@ -147,6 +147,21 @@ public class LocalWebServerTests
     }
 
     [Fact]
+    public async Task AndroidNotificationWaitsWhileTheIntakeIsStopped()
+    {
+        using var studio = new Studio();
+        studio.Server.Receiving = false;
+        var paused = await Post("/api/notification", new { package = "kz.homebank.mobile", title = "Halyk", subtitle = "", text = "Вы получили перевод 900 ₸ от Ая Б.", id = "p-1" });
+        Assert.Equal((HttpStatusCode.Locked, "receiving_paused"), (paused.Status, (string?)paused.Body["reason"]));
+        Assert.Empty(studio.Folder.Donations.GetHistorySnapshot());
+
+        studio.Server.Receiving = true;
+        var item = await studio.Folder.NextDonation(async () =>
+            Assert.True((bool)(await Post("/api/notification", new { package = "kz.homebank.mobile", title = "Halyk", subtitle = "", text = "Вы получили перевод 900 ₸ от Ая Б.", id = "p-1" })).Body["accepted"]!));
+        Assert.Equal(900m, item.Amount);
+    }
+
+    [Fact]
     public async Task ShippedPagesAreServedAndTheStudioOpensAtRoot()
     {
         using var studio = new Studio();
