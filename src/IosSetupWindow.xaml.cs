@@ -25,6 +25,8 @@ public partial class IosSetupWindow : Window
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) };
     private string? _key;
     private string? _checkedEndpoint;
+    // The address whose check verdict is on screen; it stays until the address changes.
+    private string? _verdictEndpoint;
 
     public IosSetupWindow(string basePath, AppSettings settings, IosIntegrationService ios)
     {
@@ -55,7 +57,7 @@ public partial class IosSetupWindow : Window
               + (receiver.HasKey ? "" : " · нет ключа") + (receiver.LastReceivedUtc is { } at ? $" · последнее: {at.ToLocalTime():HH:mm:ss} ({receiver.LastOutcome})" : "")
               + (receiver.LastError is { } error ? " · ошибка: " + error : "");
         var tunnel = _ios.Setup.Tunnel.GetStatus();
-        if (tunnel.State != "stopped" || _checkedEndpoint is null)
+        if ((tunnel.State != "stopped" || _checkedEndpoint is null) && (_verdictEndpoint is null || _verdictEndpoint != Endpoint()))
             AddressText.Text = tunnel.State switch
             {
                 "downloading" => $"Скачиваем cloudflared: {tunnel.DownloadedBytes / 1048576} из {(tunnel.TotalBytes ?? 0) / 1048576} МБ…",
@@ -94,7 +96,7 @@ public partial class IosSetupWindow : Window
 
     private void Tunnel_Click(object sender, RoutedEventArgs e) => _ = Run(async () =>
     {
-        _checkedEndpoint = null;
+        _checkedEndpoint = _verdictEndpoint = null;
         if (OwnAddress.IsChecked == true)
         {
             if (!IosSetupService.ValidEndpoint(EndpointBox.Text.Trim())) throw new ArgumentException("Укажите HTTPS-адрес с путём /api/integrations/ios/notifications.");
@@ -128,6 +130,7 @@ public partial class IosSetupWindow : Window
         {
             var check = await _ios.Setup.CheckEndpointAsync(endpoint, _lifetime.Token);
             _checkedEndpoint = check.Status is IosEndpointStatus.Reachable or IosEndpointStatus.V3Available ? endpoint : null;
+            _verdictEndpoint = endpoint;
             AddressText.Text = check.Status switch
             {
                 IosEndpointStatus.V3Available or IosEndpointStatus.Reachable => "Адрес ведёт на этот ПК: " + endpoint,
