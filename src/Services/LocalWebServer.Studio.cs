@@ -98,14 +98,14 @@ namespace DaltaVo.Services
             });
         }
 
+        /// <summary>False while the main window has stopped the intake; the Android route then answers 423.</summary>
+        public bool Receiving { get; set; } = true;
+
         /// <summary>
         /// A notification the Android companion read on the phone: the bank is found from the
         /// app's package (and name or heading when sent), and the companion's notification id
         /// keeps a repeat from counting twice.
         /// </summary>
-        /// <summary>False while the main window has stopped the intake; the Android route then answers 423.</summary>
-        public bool Receiving { get; set; } = true;
-
         private object ReceiveAndroid(JObject data)
         {
             string package = InputText(data, "package"), title = InputText(data, "title"), text = InputText(data, "text");
