@@ -10,9 +10,10 @@ public static class KaspiNotificationParser
 {
     /// <summary>
     /// The digit run may contain spaces, tabs, NBSP or narrow NBSP. The lookahead stops a match
-    /// from ending just before another digit or separator, so "1.234.567" yields no partial amount.
+    /// from ending just before another digit or a separator and digit, so "1.234.567" yields no
+    /// partial amount, while "5 000," or "5 000." ends a whole amount.
     /// </summary>
-    private const string Number = @"[0-9](?:[0-9 \t\u00a0\u202f]*[0-9])?(?:[.,][0-9]{1,2})?(?![0-9.,])";
+    private const string Number = @"[0-9](?:[0-9 \t\u00a0\u202f]*[0-9])?(?:[.,][0-9]{1,2})?(?![0-9]|[.,][0-9])";
     /// <summary>
     /// Both Cyrillic "Т" and Latin "T" are accepted as the tenge sign.
     /// </summary>
@@ -82,8 +83,8 @@ public static class KaspiNotificationParser
         }
 
         // Only text after the amount is searched for a sender and comment. Anything before it is
-        // dropped.
-        string rest = text.Substring(amountMatch.Index + amountMatch.Length)
+        // dropped, and so is punctuation that ends the amount.
+        string rest = text.Substring(amountMatch.Index + amountMatch.Length).TrimStart(',', '.')
             .Trim(' ', '\t', '\r', '\n', ':', ';', '•', '·', '–', '—');
 
         if (Regex.IsMatch(rest, @"^С карты другого банка(?:[.!]?(?:\s|$))", RegexOptions.IgnoreCase))

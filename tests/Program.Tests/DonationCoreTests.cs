@@ -27,6 +27,8 @@ public class DonationCoreTests
         // The same notification id is one donation, even after a restart of the core.
         Assert.False(folder.Queue.Enqueue("Kaspi Gold\nПополнение 5 000 ₸\nАлия К.", "n-1"));
         Assert.Single(new DonationService(folder.Path, SettingsService.Load(folder.Path)).GetHistorySnapshot());
+        // Punctuation right after a grouped amount ends it; it is neither a cut nor the sender.
+        Assert.Equal(("Алия К.", 5000m), KaspiNotificationParser.Parse("Kaspi Gold\nПеревод 5 000, от Алия К.") is var p ? (p.Name, p.Amount) : default);
     }
 
     [Fact]

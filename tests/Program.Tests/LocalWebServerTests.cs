@@ -130,8 +130,9 @@ public class LocalWebServerTests
         var rule = new { id = "0123456789abcdef", name = "Кофе", amount = 500, match = "exact", enabled = true, sound_url = url, gif_url = "" };
         Assert.Equal(HttpStatusCode.OK, (await Post("/api/alert-rules", new { rules = new[] { rule }, revision = 0 })).Status);
         Assert.Equal(url, (string?)(await Get("/api/alert-rules")).Body["rules"]![0]!["sound_url"]);
-        using var media = await Http.GetAsync(url);
-        Assert.Equal(wav, await media.Content.ReadAsByteArrayAsync());
+        // Twice over one kept-alive connection: the first reply must be closed for the second.
+        for (var i = 0; i < 2; i++)
+            Assert.Equal(wav, await Http.GetByteArrayAsync(url).WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]
