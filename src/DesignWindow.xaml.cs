@@ -21,13 +21,14 @@ namespace DaltaVo
         private int _loadedYtDuration;
         private JObject _widgetDesign = new JObject();
         private string _loadedDesignRevision = "";
+        private bool _designUnread;
 
         public DesignWindow(string basePath, AppSettings settings, Action onThemeApplied)
         {
             _basePath = basePath;
             _settings = settings;
-            // Snapshot of the shared object's YtDuration at open. SaveBtn_Click compares against
-            // it to spot a change made elsewhere while this window was open.
+            // Snapshot of the shared object's YtDuration at open, taken again when this window
+            // saves it. SaveBtn_Click compares against it to spot a change made elsewhere.
             _loadedYtDuration = settings.YtDuration;
             _onThemeApplied = onThemeApplied;
 
@@ -290,6 +291,8 @@ namespace DaltaVo
                     // nothing is written and the window stays open.
                     if (_settings.ConnectionMode == "cloud" && (_loadedDesignRevision != CloudSettingsAdapter.DesignRevision(CloudSettingsAdapter.ReadDesign(_basePath)) || _loadedYtDuration != _settings.YtDuration))
                         throw new System.ArgumentException("Общие настройки изменились на сайте или в программе. Сохраните свой черновик и откройте редактор заново.");
+                    if (_designUnread)
+                        throw new System.ArgumentException("Файл дизайна не прочитан. Откройте редактор заново.");
                     // Validate global setting fields
                     if (!int.TryParse(DonMinAmountBox.Text, out int minVal) || minVal < 0 || !int.TryParse(DonYtDurationBox.Text, out int currentYtDuration) || currentYtDuration < 0 || currentYtDuration > 3600)
                         throw new System.ArgumentException("Музыка: сумма должна быть неотрицательной, длительность — 0 (полный трек) или от 1 до 3600 секунд.");
@@ -317,8 +320,10 @@ namespace DaltaVo
                     _settings.YtDuration = currentYtDuration;
 
                     // Settings are written first. If the design write below throws, they stay
-                    // saved and the error shows with the window still open.
+                    // saved and the error shows with the window still open; the duration saved
+                    // here becomes the one a retry compares with.
                     SettingsService.Save(_settings, _basePath);
+                    _loadedYtDuration = currentYtDuration;
 
                     // 2. Save widget_design.json
                     JObject donObj = _widgetDesign["donation"] as JObject ?? new JObject();
@@ -387,11 +392,12 @@ namespace DaltaVo
                 try
                 {
                     string json = AtomicFile.ReadAllText(outPath);
-                    // A file holding JSON null yields an empty object. A parse error is swallowed
-                    // and leaves the empty object, so LoadSettings falls back to its defaults.
+                    // A file holding JSON null yields an empty object. A read or parse error leaves
+                    // the empty object, so LoadSettings falls back to its defaults, and is
+                    // remembered so that a save cannot replace the file's other sections.
                     _widgetDesign = JsonConvert.DeserializeObject<JObject>(json) ?? new JObject();
                 }
-                catch { }
+                catch { _designUnread = true; }
             }
             // This is taken whether or not the local file loaded, and SaveBtn_Click compares
             // against it.

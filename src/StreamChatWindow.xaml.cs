@@ -15,6 +15,7 @@ public partial class StreamChatWindow : Window
     private readonly CloudSyncService _cloud;
     private JObject? _state;
     private string? _account;
+    private string? _statusAccount;
     private string? _lastMessages;
     private bool _busy;
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(3) };
@@ -64,14 +65,16 @@ public partial class StreamChatWindow : Window
         {
             var account = _cloud.Status.AccountId;
             // Reset before the fetch, so the previous account's inputs cannot be saved while the
-            // new account's data is loading.
-            if (_account != account)
+            // new account's data is loading. The status account is compared with the one seen last
+            // time, so a server that reports another account does not reset the form every tick.
+            if (_statusAccount != account)
             {
                 _state = null;
                 Messages.ItemsSource = null;
                 _lastMessages = null;
                 ClearInputs();
                 _account = account;
+                _statusAccount = account;
             }
 
             var next = await _cloud.GetChatAsync(_stop.Token);

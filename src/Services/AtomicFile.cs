@@ -22,7 +22,7 @@ public static class AtomicFile
     {
         lock (Gate)
         {
-            WriteCore(path, contents);
+            WriteCore(path, contents, encoding);
         }
     }
 
@@ -36,14 +36,14 @@ public static class AtomicFile
         }
     }
 
-    private static void WriteCore(string path, string contents)
+    private static void WriteCore(string path, string contents, System.Text.Encoding? encoding = null)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         // The temp name is unique and sits beside the target, so the replace stays on one volume.
         string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            File.WriteAllText(temp, contents, new System.Text.UTF8Encoding(false));
+            File.WriteAllText(temp, contents, encoding ?? new System.Text.UTF8Encoding(false));
             // IO and access errors are retried five times, sleeping 10, 20, 30, 40 and 50 ms. The
             // sixth failure propagates.
             for (int attempt = 0; ; attempt++)

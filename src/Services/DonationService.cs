@@ -354,7 +354,7 @@ namespace DaltaVo.Services
             _widgets.Reset("history"); _settings.CurrentSum = 0; _settings.TotalCount = 0; _settings.TopDonors = new List<DonorEntry>(); _native.Clear(); lock (_historyLock) { ChatHistory = _widgets.History; MirrorHistory(); }
             var handlers = HistoryCleared;
             if (handlers != null) foreach (var handler in handlers.GetInvocationList()) { try { ((Action)handler)(); } catch (Exception e) { AppLog.Error("history-cleared", e); } }
-            SaveStats(); RefreshProjection(); UpdateGoal();
+            SaveStats(); RefreshProjection(); UpdateGoal(); SettingsService.Save(_settings, _basePath);
         }
 
         void MirrorHistory()

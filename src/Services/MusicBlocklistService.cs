@@ -19,7 +19,7 @@ public static class MusicBlocklistService
     private const long MaximumRevision = 9_007_199_254_740_991;
 
     public static bool ValidId(string id)
-        => id is not null && Regex.IsMatch(id, "^[A-Za-z0-9_-]{11}$");
+        => id is not null && Regex.IsMatch(id, "^[A-Za-z0-9_-]{11}\\z");
 
     public static JObject Config(AppSettings settings) => new() { ["video_ids"] = new JArray(settings.MusicBlockedVideoIds ?? []) };
 

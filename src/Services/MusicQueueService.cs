@@ -71,7 +71,7 @@ public sealed class MusicQueueService
             else if (uri.AbsolutePath == "/watch") videoId = uri.Query.TrimStart('?').Split('&').Select(x => x.Split('=', 2)).Where(x => x.Length == 2 && x[0] == "v").Select(x => Uri.UnescapeDataString(x[1])).FirstOrDefault() ?? "";
         }
         // The out value is meaningful only when this returns true.
-        return Regex.IsMatch(videoId, "^[A-Za-z0-9_-]{11}$", RegexOptions.CultureInvariant);
+        return Regex.IsMatch(videoId, "^[A-Za-z0-9_-]{11}\\z", RegexOptions.CultureInvariant);
     }
     public string Enqueue(string url, string requester, decimal amount, string donationId = null, DateTime? notBefore = null, string currency = "KZT", string alertSession = null, long alertSequence = 0)
     {
