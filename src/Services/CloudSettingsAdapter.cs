@@ -182,7 +182,7 @@ public sealed class CloudSettingsAdapter : ICloudSettingsAdapter
         {
             // The upper bound is int.MaxValue × 100, so the stored target is at most
             // 2,147,483,647.00.
-            if (value is not JObject goal || goal["title"]?.Type != JTokenType.String || ((string)goal["title"]!).Length > 80 || goal["target_minor"]?.Type != JTokenType.Integer || (long)goal["target_minor"]! is < 1 or > 214_748_364_700)
+            if (value is not JObject goal || goal["title"]?.Type != JTokenType.String || ((string)goal["title"]!).Length > 80 || goal["target_minor"]?.Type != JTokenType.Integer || (long)goal["target_minor"]! is < 1 or > KaspiIosParser.MaxAmountMinor)
                 throw new ArgumentException("Invalid goal.");
             // Only Title, Target and Active are changed and other goal.json fields are kept.
             // Applying a goal always makes it active.

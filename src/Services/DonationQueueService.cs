@@ -75,7 +75,7 @@ public sealed class DonationQueueService:IDisposable {
     public bool Enqueue(StructuredDonation donation,string notificationId){
         ArgumentNullException.ThrowIfNull(donation);
         // The upper bound is int.MaxValue times 100.
-        if(donation.AmountMinor<=0||donation.AmountMinor>214_748_364_700||donation.Name==null||donation.Comment==null||donation.Name.Length>200||donation.Comment.Length>8000||
+        if(donation.AmountMinor<=0||donation.AmountMinor>KaspiIosParser.MaxAmountMinor||donation.Name==null||donation.Comment==null||donation.Name.Length>200||donation.Comment.Length>8000||
             string.IsNullOrWhiteSpace(notificationId)||notificationId.Length>256)throw new ArgumentException("Invalid structured donation.");
         return EnqueueEntry(new(){Id=notificationId,Donation=new(){Name=donation.Name,Comment=donation.Comment,AmountMinor=donation.AmountMinor,Currency=donation.Currency,BankId=donation.BankId,Source=donation.Source,SourceIsNotification=donation.SourceIsNotification}});
     }

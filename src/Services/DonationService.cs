@@ -280,7 +280,7 @@ namespace DaltaVo.Services
                 if (_widgets.Seen(notificationId)) return null;
                 // The upper bound is int.MaxValue × 100 minor units, i.e. 2,147,483,647.00 in
                 // major units.
-                if (donation.AmountMinor <= 0 || donation.AmountMinor > 214748364700L) throw new ArgumentException("Invalid structured donation amount.");
+                if (donation.AmountMinor <= 0 || donation.AmountMinor > KaspiIosParser.MaxAmountMinor) throw new ArgumentException("Invalid structured donation amount.");
                 CurrencyAccounting.Normalize(donation.Currency);
                 // Minor units to major: 12345 becomes 123.45.
                 return CommitDonation(string.IsNullOrWhiteSpace(donation.Name) ? "Аноним" : donation.Name, donation.AmountMinor / 100m, donation.Comment, notificationId, donation);
@@ -499,7 +499,7 @@ namespace DaltaVo.Services
         /// </summary>
         public object SetGoalCurrent(long currentMinor, long expectedMinor)
         {
-            if (currentMinor < 0 || currentMinor > 214748364700L || expectedMinor < 0 || expectedMinor > 214748364700L) throw new ArgumentException("Проверьте сумму сбора.");
+            if (currentMinor < 0 || currentMinor > KaspiIosParser.MaxAmountMinor || expectedMinor < 0 || expectedMinor > KaspiIosParser.MaxAmountMinor) throw new ArgumentException("Проверьте сумму сбора.");
             lock (_processLock)
             { if (decimal.Round(GoalCurrent * 100) != expectedMinor) throw new InvalidOperationException("Сбор уже изменился. Загрузите текущую сумму."); _widgets.SetGoalCurrent(currentMinor / 100m); UpdateGoal(); return new { ok = true, amountMinor = currentMinor }; }
         }

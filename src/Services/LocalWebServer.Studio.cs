@@ -54,7 +54,7 @@ namespace DaltaVo.Services
                     case "/api/alerts": return _donationService.ControlAlerts(data);
                     case "/api/goal/current":
                         WidgetInput.Keys(data, "current_minor", "expected_minor");
-                        return _donationService.SetGoalCurrent(WidgetInput.Integer(data["current_minor"], 0, 214748364700L), WidgetInput.Integer(data["expected_minor"], 0, 214748364700L));
+                        return _donationService.SetGoalCurrent(WidgetInput.Integer(data["current_minor"], 0, KaspiIosParser.MaxAmountMinor), WidgetInput.Integer(data["expected_minor"], 0, KaspiIosParser.MaxAmountMinor));
                     case "/api/widgets/tops": return _extraTops.Change(data);
                     case "/api/music/player":
                         return _music.Player((string)data["client_id"], InputText(data, "action"), (string)data["item_id"], (string)data["title"],

@@ -280,7 +280,7 @@ public class MonitorService : IDisposable
 
     private void ScanAllWindows(int run)
     {
-        var targets = new List<(nint, bool)>();
+        var targets = new List<(nint Hwnd, bool PhoneLinkWindow)>();
         var complete = true;
         var visibleNotificationSource = false;
 
@@ -314,8 +314,8 @@ public class MonitorService : IDisposable
                     if (proc.Length > 0) _processNames[pid] = proc;
                 }
 
-                var isPhoneLink = ArrContains(PhoneLinkTitles, lower) || ArrContains(PhoneLinkProcs, proc);
-                var isToast = ArrContains(ToastClasses, className);
+                var isPhoneLink = ContainsAny(PhoneLinkTitles, lower) || ContainsAny(PhoneLinkProcs, proc);
+                var isToast = ContainsAny(ToastClasses, className);
                 // When the shell supplies BankWindowFilter, it replaces the built-in title test
                 // entirely.
                 var isBank = BankWindowFilter?.Invoke(title) ?? (lower.Contains("kaspi") || lower.Contains("каспи"));
@@ -348,16 +348,16 @@ public class MonitorService : IDisposable
             {
             if (!CanScan(run)) { complete = false; break; }
             // A window in its 20 s backoff is skipped, and the scan counts as incomplete.
-            if (_retryWindows.TryGetValue(target.Item1, out var retryUntil) && Environment.TickCount64 < retryUntil) { complete = false; communicationFailure = "Окно Phone Link не отвечает. Сканер восстановится автоматически."; continue; }
+            if (_retryWindows.TryGetValue(target.Hwnd, out var retryUntil) && Environment.TickCount64 < retryUntil) { complete = false; communicationFailure = "Окно Phone Link не отвечает. Сканер восстановится автоматически."; continue; }
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
             try
             {
                 // Publishing the token under the lock lets Stop and Dispose cancel a read that is
                 // blocked inside the reader.
                 lock (_lifecycle) { if (!CanScan(run)) break; _activeRead = cts; }
-            var snap = _reader.Read(target.Item1, target.Item2, cts.Token);
+            var snap = _reader.Read(target.Hwnd, target.PhoneLinkWindow, cts.Token);
                 if (!CanScan(run)) { complete = false; break; }
-                _retryWindows.Remove(target.Item1);
+                _retryWindows.Remove(target.Hwnd);
                 if (!snap.Complete) { complete = false; communicationFailure = "Часть окна недоступна. Откройте вкладку уведомлений в Phone Link."; } else anyRead = true;
                 disconnected |= snap.Disconnected;
                 // Text from a snapshot that reports a disconnect is never processed.
@@ -367,7 +367,7 @@ public class MonitorService : IDisposable
             catch (OperationCanceledException) when (!CanScan(run)) { complete = false; break; }
             catch (Exception ex)
             {
-                complete = false; _retryWindows[target.Item1] = Environment.TickCount64 + 20000;
+                complete = false; _retryWindows[target.Hwnd] = Environment.TickCount64 + 20000;
                 communicationFailure = ex is TimeoutException ? "Окно Phone Link не отвечает. Сканер восстановится автоматически." : "Чтение уведомлений прервано. Повторим автоматически; проверьте журнал DaltaVo.";
                 Log("Reader recovery: " + ex.GetType().Name); continue;
             }
@@ -387,7 +387,7 @@ public class MonitorService : IDisposable
             }
             // Backoffs for windows that no longer exist are dropped, so a reused handle is not
             // skipped.
-            foreach (var handle in _retryWindows.Keys.Where(handle => !targets.Any(target => target.Item1 == handle)).ToArray()) _retryWindows.Remove(handle);
+            foreach (var handle in _retryWindows.Keys.Where(handle => !targets.Any(target => target.Hwnd == handle)).ToArray()) _retryWindows.Remove(handle);
         }
         finally { _scanObserved = null; }
     }
@@ -461,7 +461,7 @@ public class MonitorService : IDisposable
     /// <summary>
     /// Substring test: true when val contains any entry, not when it equals one.
     /// </summary>
-    private static bool ArrContains(string[] arr, string val)
+    private static bool ContainsAny(string[] arr, string val)
     {
         foreach (var a in arr)
             if (val.Contains(a))
