@@ -51,7 +51,7 @@ public sealed class AlertRulesService
             // amount.
             if (!moneyRules.Add(keyword != "" ? "meme:" + keyword : match + ":" + amount)) throw new ArgumentException("Для этой суммы и режима уже есть алерт.");
             string soundUrl = ValidateUrl(Text(original, "sound_url"), false), gifUrl = ValidateUrl(Text(original, "gif_url"), true);
-            var normalized = (JObject)((JToken)original).DeepClone();
+            var normalized = (JObject)original.DeepClone();
             normalized["name"] = name.Trim();
             normalized["sound_url"] = soundUrl;
             normalized["gif_url"] = gifUrl;

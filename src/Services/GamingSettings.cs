@@ -43,7 +43,7 @@ public sealed class GamingSettings
         var layout=faceit["layout"];
         if(layout?.Type!=JTokenType.String||new[]{"bar","circle"}.All(x=>(string)layout!=x)||pubg["mode"]?.Type!=JTokenType.String||new[]{"solo","duo","squad","solo-fpp","duo-fpp","squad-fpp"}.All(x=>(string)pubg["mode"]!=x)||pubg["period"]?.Type!=JTokenType.String||new[]{"lifetime","season"}.All(x=>(string)pubg["period"]!=x))
             throw new ArgumentException("Выберите поддерживаемый режим игровой статистики.");
-        var clone=(JObject)((JToken)config).DeepClone();
+        var clone=(JObject)config.DeepClone();
         clone["faceit"]!["accent"]=((string)faceit["accent"]).ToLowerInvariant();
         clone["pubg"]!["accent"]=((string)pubg["accent"]).ToLowerInvariant();
         return clone;

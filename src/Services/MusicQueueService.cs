@@ -50,12 +50,12 @@ public sealed class MusicQueueService
         var overlayClock = _donations.DonationOverlayPosition;
         // The overlay position is captured now, so the track waits for this donation's alert and
         // not for later ones.
-        Enqueue(url, item.Name, item.Amount, item.NotificationId ?? item.Id, currency: item.Currency, alertSession: overlayClock.Item1, alertSequence: overlayClock.Item2);
+        Enqueue(url, item.Name, item.Amount, item.NotificationId ?? item.Id, currency: item.Currency, alertSession: overlayClock.Session, alertSequence: overlayClock.Sequence);
     }
     /// <summary>
     /// Null or negative amounts are rejected. In exact mode the amount must equal the minimum.
     /// </summary>
-    public static bool AcceptsAmount(AppSettings settings, decimal? amount) => amount is >= 0 && (settings.MediaExactAmount ? amount.Value == (decimal)settings.MediaMin : amount.Value >= (decimal)settings.MediaMin);
+    public static bool AcceptsAmount(AppSettings settings, decimal? amount) => amount is >= 0 && (settings.MediaExactAmount ? amount.Value == settings.MediaMin : amount.Value >= settings.MediaMin);
     public static bool TryVideoId(string url, out string videoId)
     {
         videoId = "";

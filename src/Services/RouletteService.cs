@@ -232,7 +232,7 @@ namespace DaltaVo.Services
         /// GetSnapshot may take _gate again; Monitor is reentrant. Both revision fields carry
         /// WidgetRevision, and SaveExtra needs both to match.
         /// </summary>
-        internal JObject ExtraSnapshot() { lock (_gate) { var result = JObject.FromObject(GetSnapshot()); result["kind"] = _slot; result["design_revision"] = _state.WidgetRevision; result["config_version"] = _state.WidgetRevision; result["design"] = (JObject)_state.WidgetDesign.DeepClone(); return result; } }
+        internal JObject ExtraSnapshot() { lock (_gate) { var result = JObject.FromObject(GetSnapshot()); result["kind"] = _slot; result["design_revision"] = _state.WidgetRevision; result["config_version"] = _state.WidgetRevision; result["design"] = _state.WidgetDesign.DeepClone(); return result; } }
         /// <summary>
         /// The cap equals the largest revision SaveExtra accepts, so a stored revision can always
         /// be sent back.
